@@ -1,0 +1,124 @@
+using System;
+using System.Globalization;
+
+namespace IBM.CTG
+{
+    // Note: notice the "environment info" parameter that is sent as the first argument to
+    // setTransaction by the C# code.Note also that the C/Internet Gateway code is expecting
+    // to receive this and will decode this internally when it sees it has a parameter.
+    //
+    // The server needs to scan the parameters for the environment info parameter and decode
+    // it.
+    internal class HandshakeRequest : GatewayRequest
+    {
+        private CultureInfo culture;
+        private string environmentInfo;
+        private string applid;
+        private string applidQual;
+
+        public HandshakeRequest(string applid, string applidQualifier)
+            : base(FlowType.Handshake)
+        {
+            Trace.Entry(this, 5632, "HandshakeRequest", applid, applidQualifier);
+            culture = CultureInfo.CurrentCulture;
+            // This text is sent to the gateway in the handshake, and the gateway decodes it as the
+            // environment info parameter.
+            environmentInfo = "OS: " + Environment.OSVersion.VersionString + " CLR: " + Environment.Version.ToString();
+            this.applid = applid;
+            this.applidQual = applidQualifier;
+            Trace.Exit(this, 5633, "HandshakeRequest");
+        }
+
+        public CultureInfo Culture
+        {
+            get { return culture; }
+        }
+
+        public string EnvironmentInfo
+        {
+            get { return environmentInfo; }
+        }
+
+        public string Applid
+        {
+            get { return applid; }
+        }
+
+        public string ApplidQualifier
+        {
+            get { return applidQual; }
+        }
+
+        internal override void WriteObject(JavaStreamWriter writer)
+        {
+            Trace.Entry(this, 5634, "WriteObject", writer);
+            // Split the culture name...
+            string cultureStr = culture.Name;
+            // The first two characters of the culture name are taken as the language, so this
+            // assumes a name with at least two characters.
+            writer.WriteUTF(cultureStr.Substring(0, 2));
+            if (cultureStr.Contains("-"))
+            {
+                // The region is assumed to be the two characters after a two-letter language and a
+                // hyphen. For example, "en-US" gives "US".
+                writer.WriteUTF(cultureStr.Substring(3, 2));
+            }
+            else
+            {
+                writer.WriteUTF(String.Empty);
+            }
+            writer.WriteUTF(String.Empty);
+
+            // Write the environment info
+            writer.WriteUTF(environmentInfo);
+
+            // Write out "parameters ignored"
+            writer.WriteUTF(null); // This is the program name, which not appear in our handshake exchange.
+            // A count of 0 means no parameter bytes follow.
+            writer.WriteInt(0);
+
+            // Write out the other fields.
+            writer.WriteUTF(this.applid);
+            writer.WriteUTF(this.applidQual);
+
+            Trace.Exit(this, 5635, "WriteObject");
+        }
+
+        internal override void ReadObject(JavaStreamReader reader)
+        {
+            Trace.Entry(this, 5636, "ReadObject", reader);
+            // Reconstruct the culture from the fields passed across...
+            string country = reader.ReadUTF();
+            string locale = reader.ReadUTF();
+            string vendor = reader.ReadUTF();
+            // An empty second field means a culture built from the language alone.
+            if (locale.Length > 0)
+            {
+                culture = new CultureInfo(country + "-" + locale);
+            }
+            else
+            {
+                culture = new CultureInfo(country);
+            }
+
+            // Read the environment info
+            environmentInfo = reader.ReadUTF();
+
+            // Read out "parameters ignored"
+            reader.ReadUTF();
+            int numParms = reader.ReadInt();
+            // Parameter bytes are read only to stay aligned in the stream; their content is
+            // discarded.
+            if (numParms > 0)
+            {
+                // Read them, but ignore.
+                reader.ReadBytes(numParms);
+            }
+
+            // Read out the other fields
+            this.applid = reader.ReadUTF();
+            this.applidQual = reader.ReadUTF();
+            Trace.Exit(this, 5637, "ReadObject");
+        }
+    }
+}
