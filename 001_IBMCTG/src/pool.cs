@@ -1,7 +1,8 @@
 #define CODE_ANALYSIS
 
 using System;
-using System.Configuration;
+using Microsoft.Extensions.Configuration;
+using System.IO;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
@@ -140,7 +141,10 @@ namespace IBM.CTG
 
       // A CtgApplid application setting overrides the properties. Either value is limited to 8
       // characters, and an over-long value is reported against its source.
-      string applid = ConfigurationManager.AppSettings["CtgApplid"];
+      IConfigurationRoot configuration = new ConfigurationBuilder()
+        .SetBasePath(Directory.GetCurrentDirectory())
+        .AddJsonFile("appsettings.json", optional: false, reloadOnChange: GatewayConnection.getCtgreloadonchange()).Build();
+      string applid = configuration["CtgApplid"];
       if (applid != null) {
         if (applid.Length > 8) {
           ClientConfigurationException e =
@@ -166,7 +170,7 @@ namespace IBM.CTG
         }
       }
 
-      string applidQualifier = ConfigurationManager.AppSettings["CtgApplidQualifier"];
+      string applidQualifier = configuration["CtgApplidQualifier"];
       if (applidQualifier != null) {
         if (applidQualifier.Length > 8) {
           ClientConfigurationException e =
@@ -760,7 +764,9 @@ namespace IBM.CTG
         }
       }
 
-      string sslProtocols = ConfigurationManager.AppSettings["CtgSslProtocols"];
+      string sslProtocols = new ConfigurationBuilder().SetBasePath(Directory.GetCurrentDirectory())
+        .AddJsonFile("appsettings.json", optional: false, reloadOnChange: GatewayConnection.getCtgreloadonchange())
+        .Build()["CtgSslProtocols"];
       if (sslProtocols != null) {
         // Enum.IsDefined with a string matches a single member name exactly. A combined value such
         // as a comma list is therefore rejected as a configuration error.

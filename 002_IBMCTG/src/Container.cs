@@ -179,7 +179,7 @@ namespace IBM.CTG
                 // The exit line is written only at Info level or above, and only once the type
                 // check has passed. A string longer than DataDumpLength is traced by length alone;
                 // a 5000-character string appears as "string[5000]".
-                if(Trace.TraceLevel >= System.Diagnostics.TraceLevel.Info)
+                if((int)Trace.TraceLevel >= (int)System.Diagnostics.TraceLevel.Info)
                 {
                     String retString = charData;
                     if (retString != null && retString.Length > Trace.DataDumpLength)
@@ -248,7 +248,7 @@ namespace IBM.CTG
         {
             // The entry line is written only at Info level or above, and long strings are traced
             // by length alone, as in GetCharData.
-            if(Trace.TraceLevel >= System.Diagnostics.TraceLevel.Info)
+            if((int)Trace.TraceLevel >= (int)System.Diagnostics.TraceLevel.Info)
             {
                 String retString = charData;
                 if (retString != null && retString.Length > Trace.DataDumpLength)

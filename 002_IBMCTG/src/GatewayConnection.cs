@@ -340,7 +340,7 @@ namespace IBM.CTG
 			}
 
 			// Handshake request failed
-			if (hs.GatewayReturnCode != GatewayReturnCode.CtgErrOk)
+			if (hs.GatewayReturnCode != GatewayReturnCode.CtgNoError)
 			{
 				GatewayException ge = new GatewayException(Messages.GetRCMessage(hs.GatewayReturnCode));
 				Trace.Exc(this, 4356, ge);
@@ -591,7 +591,7 @@ namespace IBM.CTG
 					}
 
 					// Check whether the gateway has flown back an error
-					if (request.GatewayReturnCode != GatewayReturnCode.CtgErrOk)
+					if (request.GatewayReturnCode != GatewayReturnCode.CtgNoError)
 					{
 						GatewayException ge = new GatewayException((int) request.GatewayReturnCode);
 						Trace.Exc(this, 4363, ge);
@@ -639,14 +639,14 @@ namespace IBM.CTG
 
 			// If we found more systems than we asked for originally, flow the search again to
 			// get the additional entries in the system list.
-			if (lsr.EciReturnCode == (int)EciReturnCode.ECIErrMoreSystems)
+			if (lsr.EciReturnCode == ListSystemsRequest.ECI_ERR_MORE_SYSTEMS)
 			{
 				Trace.Line(this, 4381, "ECI_ERR_MORE_SYSTEMS returned, re-flowing request");
 				Flow(lsr);
 			}
 
 			// An error was returned by the gateway, throw an exception
-			if (lsr.GatewayReturnCode != GatewayReturnCode.CtgErrOk)
+			if (lsr.GatewayReturnCode != GatewayReturnCode.CtgNoError)
 			{
 				GatewayException ge = new GatewayException(Messages.GetRCMessage(lsr.GatewayReturnCode));
 				Trace.Exc(this, 4382, ge);
