@@ -229,21 +229,21 @@ namespace IBM.CTG
             // Provide any user preference on JWT size
             Trace.Entry(this, 4895, "SetJWTToken, length=" + tokenValue.Length, new object[] { });
             // When CTG_JWT_MAX_LENGTH is set, it replaces the default limit of 4096 for this
-            // instance, and it is read again on every call. The token is stored before the length
-            // check, so a rejected token still replaces the previous one.
+            // instance, and it is read again on every call. The token is stored only after the
+            // length check, so a rejected token leaves the previous one in place.
             string val = System.Environment.GetEnvironmentVariable("CTG_JWT_MAX_LENGTH");
             if (val != null)
             {
                 MAX_JWT_LENGTH = int.Parse(val);
             }
 
-            jwtToken = tokenValue;
-            if (jwtToken.Length > MAX_JWT_LENGTH)
+            if (tokenValue.Length > MAX_JWT_LENGTH)
             {
                 ArgumentOutOfRangeException e = new ArgumentOutOfRangeException("array", string.Format(System.Globalization.CultureInfo.CurrentCulture, Messages.ArgumentOutOfRange_SetJWTToken, MAX_JWT_LENGTH));
                 Trace.Exc(this, 4869, e);
                 throw e;
             }
+            jwtToken = tokenValue;
             TokenType = SupportedSecurityTokens.JWT_TOKEN;
         }
 
@@ -414,11 +414,9 @@ namespace IBM.CTG
             // The correlator is reset to zero on every write and is also written near the end of
             // the stream.
             Correlator = 0;
-            // A set MirrorTransId switches the call type to EciSyncTpn before it is written. The
-            // switch is never undone, so clearing MirrorTransId later still sends EciSyncTpn on
-            // the next write of this instance.
-            if (MirrorTransId != null)
-                callType = EciSyncTpn;
+            // A set MirrorTransId selects EciSyncTpn for this write, and a cleared one EciSync
+            // again.
+            callType = (MirrorTransId != null) ? EciSyncTpn : EciSync;
             // The call type is the first field of the request body, and ReadObject expects the
             // reply to start with it too.
             writer.WriteInt(callType);
@@ -493,9 +491,8 @@ namespace IBM.CTG
                             writer.WriteBytes(eciCommarea, 0, CommareaLength);
                     }
 
-                    // Only a null channel is tested here, not HasChannel, so a disposed channel is
-                    // still serialized.
-                    if ((this.Channel != null) && ((extendMode != EciExtendMode.EciCommit) && (extendMode != EciExtendMode.EciBackOut)))
+                    // A disposed channel is not serialized.
+                    if (this.HasChannel && ((extendMode != EciExtendMode.EciCommit) && (extendMode != EciExtendMode.EciBackOut)))
                     {
                         writer.WriteBool(true);
                         this.Channel.WriteObject(writer);
