@@ -565,13 +565,15 @@ namespace IBM.CTG
 
         if (freeConns.Contains(conn)) {
           // Stack has no way to remove an item from the middle. If the connection is not on top,
-          // the stack is rebuilt without it.
+          // the stack is rebuilt without it. The list holds the top first, so it is reversed to
+          // push the bottom first and keep the order.
           if (freeConns.Peek() == conn) {
             freeConns.Pop();
           }
           else {
             List<GatewayConnection> tmp = new List<GatewayConnection>(freeConns);
             tmp.Remove(conn);
+            tmp.Reverse();
             freeConns.Clear();
             foreach (GatewayConnection tconn in tmp) {
               freeConns.Push(tconn);
