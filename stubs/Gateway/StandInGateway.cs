@@ -73,6 +73,7 @@ namespace Stubs.Gateway
                     using (X509Certificate2 made = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1)))
                         Certificate = X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pfx), null);
                 }
+                Write("TLS certificate for localhost, thumbprint {0}", Certificate.GetCertHashString());
                 TlsPort = Listen(TlsPort, true);
             }
         }

@@ -1,0 +1,172 @@
+using System;
+using System.Diagnostics;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using IBM.CTG;
+using Xunit;
+
+namespace IBMCTG.Tests
+{
+    public class PoolTests
+    {
+        [Fact]
+        public void ThePoolLendsTheLastReturnedConnectionAndOpensUpToTheMaximum()
+        {
+            using var standIn = new StandIn();
+            var pool = new GatewayConnectionPool("localhost", standIn.Gateway.Port, new ConnectionPoolProperties(2, 3));
+            try
+            {
+                Assert.Equal(2, pool.ConnectionCount);
+                Assert.Equal(2, pool.AvailableCount);
+
+                GatewayConnection a = pool.GetConnection();
+                GatewayConnection b = pool.GetConnection();
+                GatewayConnection c = pool.GetConnection();
+                Assert.Equal(3, pool.ConnectionCount);
+                Assert.Equal(0, pool.AvailableCount);
+                Assert.Equal(2, c.ListSystems().Count);
+
+                b.Close();
+                a.Close();
+                Assert.True(a.IsOpen);
+                Assert.Equal(2, pool.AvailableCount);
+                Assert.Same(a, pool.GetConnection());
+                Assert.Same(b, pool.GetConnection());
+            }
+            finally
+            {
+                pool.Close();
+            }
+        }
+
+        [Fact]
+        public void GetConnectionTimesOutWhenEveryConnectionIsLent()
+        {
+            using var standIn = new StandIn();
+            var pool = new GatewayConnectionPool("localhost", standIn.Gateway.Port, new ConnectionPoolProperties(1, 1));
+            try
+            {
+                pool.GetConnection();
+                var watch = Stopwatch.StartNew();
+                Assert.Throws<GatewayException>(() => pool.GetConnection(1));
+                Assert.InRange(watch.ElapsedMilliseconds, 900, 5000);
+            }
+            finally
+            {
+                pool.Close();
+            }
+        }
+
+        [Fact]
+        public void IdleConnectionsAboveTheMinimumAreClosed()
+        {
+            using var standIn = new StandIn();
+            var pool = new GatewayConnectionPool("localhost", standIn.Gateway.Port, new ConnectionPoolProperties(1, 3) { IdleTimeout = 1 });
+            try
+            {
+                GatewayConnection[] lent = { pool.GetConnection(), pool.GetConnection(), pool.GetConnection() };
+                foreach (GatewayConnection connection in lent)
+                    connection.Close();
+                Assert.Equal(3, pool.ConnectionCount);
+
+                Assert.True(StandIn.Eventually(() => pool.ConnectionCount == 1));
+                Assert.Equal(2, pool.GetConnection().ListSystems().Count);
+            }
+            finally
+            {
+                pool.Close();
+            }
+        }
+
+        [Fact]
+        public void AgedConnectionsAreReplaced()
+        {
+            using var standIn = new StandIn();
+            var pool = new GatewayConnectionPool("localhost", standIn.Gateway.Port, new ConnectionPoolProperties(1, 1) { AgedTimeout = 1 });
+            try
+            {
+                GatewayConnection first = pool.GetConnection();
+                first.Close();
+
+                Assert.True(StandIn.Eventually(() => !first.IsOpen && pool.AvailableCount == 1));
+                GatewayConnection second = pool.GetConnection();
+                Assert.NotSame(first, second);
+                Assert.Equal(2, second.ListSystems().Count);
+            }
+            finally
+            {
+                pool.Close();
+            }
+        }
+
+        [Fact]
+        public void CloseClosesEveryConnectionAndFailsWaitingCalls()
+        {
+            using var standIn = new StandIn();
+            var pool = new GatewayConnectionPool("localhost", standIn.Gateway.Port, new ConnectionPoolProperties(1, 1));
+            GatewayConnection lent = pool.GetConnection();
+            Exception caught = null;
+            var waiter = new Thread(() =>
+            {
+                try { pool.GetConnection(); }
+                catch (Exception e) { caught = e; }
+            });
+            waiter.Start();
+            Thread.Sleep(300);
+
+            pool.Close();
+
+            Assert.True(waiter.Join(5000));
+            Assert.IsType<ObjectDisposedException>(caught);
+            Assert.False(lent.IsOpen);
+            Assert.Equal(0, pool.ConnectionCount);
+            Assert.Throws<ObjectDisposedException>(() => pool.GetConnection());
+        }
+
+        [Fact]
+        public void CloseWithATimeoutWaitsForLentConnections()
+        {
+            using var standIn = new StandIn();
+            var pool = new GatewayConnectionPool("localhost", standIn.Gateway.Port, new ConnectionPoolProperties(1, 1));
+            GatewayConnection lent = pool.GetConnection();
+            var returner = new Thread(() => { Thread.Sleep(500); lent.Close(); });
+            returner.Start();
+
+            var watch = Stopwatch.StartNew();
+            pool.Close(10);
+
+            Assert.InRange(watch.ElapsedMilliseconds, 400, 9000);
+            returner.Join();
+            Assert.False(lent.IsOpen);
+        }
+
+        [Fact]
+        public void AFailedConnectionLeavesTheOthersInTheirOrder()
+        {
+            using var standIn = new StandIn();
+            var pool = new GatewayConnectionPool("localhost", standIn.Gateway.Port, new ConnectionPoolProperties(1, 3));
+            try
+            {
+                GatewayConnection x = pool.GetConnection();
+                GatewayConnection y = pool.GetConnection();
+                GatewayConnection z = pool.GetConnection();
+                x.Close();
+                y.Close();
+                z.Close();
+
+                // The middle connection of the free stack fails.
+                var socket = (Socket)typeof(GatewayConnection).GetField("socket", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(y);
+                socket.Shutdown(SocketShutdown.Both);
+
+                Assert.True(StandIn.Eventually(() => pool.ConnectionCount == 2));
+                Assert.Same(z, pool.GetConnection());
+                Assert.Same(x, pool.GetConnection());
+            }
+            finally
+            {
+                pool.Close();
+            }
+        }
+    }
+}
