@@ -596,6 +596,12 @@ namespace IBM.CTG
 
       while (!closing) {
         lock (freeConns) {
+          // Close may set closing and pulse between the loop test and this lock; the pulse is
+          // then lost, so closing is tested again before this pass can wait.
+          if (closing) {
+            break;
+          }
+
           try {
             // This loop refills the pool to MinConnections, including after an idle or aged
             // removal left it short, but never past MaxConnections. A connect failure is only
