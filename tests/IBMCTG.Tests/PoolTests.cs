@@ -125,6 +125,19 @@ namespace IBMCTG.Tests
         }
 
         [Fact]
+        public void CloseEndsThePoolThreadThatAReturnJustWoke()
+        {
+            using var standIn = new StandIn();
+            for (int i = 0; i < 100; i++)
+            {
+                var pool = new GatewayConnectionPool("localhost", standIn.Gateway.Port, new ConnectionPoolProperties(1, 1));
+                // Returning pulses the pool thread, which then races Close for the lock.
+                pool.GetConnection().Close();
+                Assert.True(System.Threading.Tasks.Task.Run(() => pool.Close()).Wait(5000), "Close hung in pass " + i);
+            }
+        }
+
+        [Fact]
         public void CloseWithATimeoutWaitsForLentConnections()
         {
             using var standIn = new StandIn();

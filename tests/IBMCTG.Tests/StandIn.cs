@@ -18,11 +18,14 @@ namespace IBMCTG.Tests
     internal sealed class StandIn : IDisposable
     {
         private readonly StringWriter log = new StringWriter();
+        // The synchronized writer locks itself around each write, and Log takes the same lock.
+        private readonly TextWriter writer;
         private readonly List<GatewayConnection> connections = new List<GatewayConnection>();
 
         public StandIn(bool withSystems = true, bool tls = false)
         {
-            Gateway = new StandInGateway { Port = 0, TlsPort = tls ? 0 : -1, Log = TextWriter.Synchronized(log) };
+            writer = TextWriter.Synchronized(log);
+            Gateway = new StandInGateway { Port = 0, TlsPort = tls ? 0 : -1, Log = writer };
             if (withSystems)
             {
                 Gateway.AddSystem("SYSA", "First system");
@@ -36,7 +39,7 @@ namespace IBMCTG.Tests
 
         public string Log
         {
-            get { lock (log) return log.ToString(); }
+            get { lock (writer) return log.ToString(); }
         }
 
         public GatewayConnection Connect()
