@@ -61,7 +61,7 @@ namespace IBMCTG.Tests
         {
             foreach (GatewayConnection connection in connections)
             {
-                if (connection.IsOpen && connection.ConnectionPool == null)
+                if (connection.IsOpen)
                     connection.Close();
             }
             Gateway.Stop();
