@@ -298,8 +298,9 @@ namespace IBM.CTG
                 for (long i = p; i < end; i++)
                 {
                     // Masks must be sorted by Offset and must not overlap, because nextMask only
-                    // moves forward, one step when a byte reaches the end of the current mask.
-                    if (masks.Length > nextMask && i == (masks[nextMask].Offset + masks[nextMask].Length))
+                    // moves forward, past every mask that ends at or before this byte. A dump that
+                    // starts after the end of a mask therefore still masks the later ones.
+                    while (masks.Length > nextMask && i >= (masks[nextMask].Offset + masks[nextMask].Length))
                     {
                         nextMask++;
                     }

@@ -59,6 +59,21 @@ namespace IBMCTG.Tests
             Assert.Contains(Convert.ToHexString(Encoding.ASCII.GetBytes("ALICE")), hex.ToString());
             Assert.DoesNotContain(Convert.ToHexString(Encoding.ASCII.GetBytes("SECRET")), hex.ToString());
             Assert.DoesNotContain("SECRET", trace);
+
+            // A dump that starts past the end of the current password still masks the new one.
+            long offset = CtgTrace.DataDumpOffset;
+            try
+            {
+                CtgTrace.DataDumpOffset = 70;
+                trace = Capture(CtgTraceLevel.CtgTrcLevel4, () =>
+                    standIn.Connect().Flow(new EsiChangeRequest("ALICE", "SECRET1", "NEWPASS1", "SYSA")));
+            }
+            finally
+            {
+                CtgTrace.DataDumpOffset = offset;
+            }
+            Assert.Contains("bytes, offset 70 : Request data", trace);
+            Assert.DoesNotContain("NEWPASS", trace);
         }
 
         [Fact]
