@@ -33,7 +33,7 @@ namespace IBM.CTG
 		public TraceSwitch(string displayName, string description)
 			: base(displayName, description)
 		{
-			var configBuilder = new ConfigurationBuilder().SetBasePath(Directory.GetCurrentDirectory()).AddJsonFile("appsettings.json", optional: false, reloadOnChange: GatewayConnection.getCtgreloadonchange());
+			var configBuilder = new ConfigurationBuilder().SetBasePath(Directory.GetCurrentDirectory()).AddJsonFile("appsettings.json", optional: true, reloadOnChange: GatewayConnection.getCtgreloadonchange());
 			var configuration = configBuilder.Build();
 			string traceLevelString = configuration["Logging:TraceLevel"];
 			

@@ -99,12 +99,16 @@ namespace IBMCTG.Tests
         {
             string dir = Path.Combine(Path.GetTempPath(), "ctgtrace-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "appsettings.json"), "{ \"Logging\": { \"TraceLevel\": \"3\", \"FileName\": \"client.trc\" } }");
             string cwd = Directory.GetCurrentDirectory();
             int listeners = Listeners.Listeners.Count;
             try
             {
                 Directory.SetCurrentDirectory(dir);
+                // With no settings file, tracing stays off.
+                Assert.Equal(CtgTraceLevel.CtgTrcDisabled, new IBM.CTG.TraceSwitch("CtgTrace", "test").TraceLevel);
+                Assert.Equal(listeners, Listeners.Listeners.Count);
+
+                File.WriteAllText("appsettings.json", "{ \"Logging\": { \"TraceLevel\": \"3\", \"FileName\": \"client.trc\" } }");
                 var settings = new IBM.CTG.TraceSwitch("CtgTrace", "test");
 
                 Assert.Equal(CtgTraceLevel.CtgTrcLevel3, settings.TraceLevel);
