@@ -2,6 +2,7 @@
 
 using System;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.FileProviders;
 using System.IO;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -140,9 +141,11 @@ namespace IBM.CTG
       }
 
       // A CtgApplid application setting overrides the properties. Either value is limited to 8
-      // characters, and an over-long value is reported against its source.
+      // characters, and an over-long value is reported against its source. The file provider,
+      // which holds any watcher that reloadOnChange starts, is disposed when Initialize ends.
+      using PhysicalFileProvider settingsFiles = new PhysicalFileProvider(Directory.GetCurrentDirectory());
       IConfigurationRoot configuration = new ConfigurationBuilder()
-        .SetBasePath(Directory.GetCurrentDirectory())
+        .SetFileProvider(settingsFiles)
         .AddJsonFile("appsettings.json", optional: false, reloadOnChange: GatewayConnection.getCtgreloadonchange()).Build();
       string applid = configuration["CtgApplid"];
       if (applid != null) {
@@ -772,7 +775,10 @@ namespace IBM.CTG
         }
       }
 
-      string sslProtocols = new ConfigurationBuilder().SetBasePath(Directory.GetCurrentDirectory())
+      // The file provider, which holds any watcher that reloadOnChange starts, is disposed when
+      // this constructor ends.
+      using PhysicalFileProvider settingsFiles = new PhysicalFileProvider(Directory.GetCurrentDirectory());
+      string sslProtocols = new ConfigurationBuilder().SetFileProvider(settingsFiles)
         .AddJsonFile("appsettings.json", optional: false, reloadOnChange: GatewayConnection.getCtgreloadonchange())
         .Build()["CtgSslProtocols"];
       if (sslProtocols != null) {

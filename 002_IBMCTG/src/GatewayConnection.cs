@@ -10,6 +10,7 @@ using Microsoft.Win32;
 using System.Diagnostics;
 
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.FileProviders;
 using System.Diagnostics.Contracts;
 using System.Globalization;
 
@@ -150,9 +151,11 @@ namespace IBM.CTG
             
             // The file is required, so a missing appsettings.json makes Build throw before any
             // network work is done. The file is looked up in the current directory, not the
-            // application directory.
+            // application directory. The file provider holds the watcher that reloadOnChange
+            // starts, and is disposed when Connect returns or throws.
+            using PhysicalFileProvider settingsFiles = new PhysicalFileProvider(Directory.GetCurrentDirectory());
             IConfigurationRoot configuration = new ConfigurationBuilder()
-				.SetBasePath(Directory.GetCurrentDirectory())
+				.SetFileProvider(settingsFiles)
 				.AddJsonFile("appsettings.json", optional: false, reloadOnChange: GatewayConnection.getCtgreloadonchange()).Build();
 
             // Get values from the configuration file

@@ -7,6 +7,7 @@ using System.Globalization;
 using System.Security.Authentication;
 using System.IO;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.FileProviders;
 using System.Diagnostics;
 
 namespace IBM.CTG
@@ -87,8 +88,11 @@ namespace IBM.CTG
 			
 			//
 			// Retrieve the SSL Protocols from appsettings.json.. see the .NET documentation for SslStream.BeginAuthenticateAsClient.
+			// The file provider, which holds any watcher that reloadOnChange starts, is disposed
+			// when this constructor returns or throws.
 			//
-			string csSslProtocolsString = new ConfigurationBuilder().SetBasePath(Directory.GetCurrentDirectory())
+			using PhysicalFileProvider settingsFiles = new PhysicalFileProvider(Directory.GetCurrentDirectory());
+			string csSslProtocolsString = new ConfigurationBuilder().SetFileProvider(settingsFiles)
 				.AddJsonFile("appsettings.json", optional: false, reloadOnChange: GatewayConnection.getCtgreloadonchange())
 				.Build()["CtgSslProtocols"];
 				

@@ -4,6 +4,7 @@ using System.Net.Security;
 using System.Security.Authentication;
 using System.Globalization;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.FileProviders;
 using System.IO;
 
 namespace IBM.CTG
@@ -73,8 +74,11 @@ namespace IBM.CTG
 			
 			//
 			// Retrieve the SSL Protocols from appsettings.json.. see the .NET documentation for SslStream.BeginAuthenticateAsClient.
+			// The file provider, which holds any watcher that reloadOnChange starts, is disposed
+			// when this constructor returns or throws.
 			//
-			string sslProtocolsString = new ConfigurationBuilder().SetBasePath(Directory.GetCurrentDirectory())
+			using PhysicalFileProvider settingsFiles = new PhysicalFileProvider(Directory.GetCurrentDirectory());
+			string sslProtocolsString = new ConfigurationBuilder().SetFileProvider(settingsFiles)
 				.AddJsonFile("appsettings.json", optional: false, reloadOnChange: GatewayConnectionPool.getCtgreloadonchange())
 				.Build()["CtgSslProtocols"];
 				

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Security.Authentication;
 using System.Text;
 using IBM.CTG;
@@ -57,6 +58,28 @@ namespace IBMCTG.Tests
             var none = new SslProperties(SslProtocols.None);
             Assert.Throws<ArgumentOutOfRangeException>(() => new SslGatewayConnection("localhost", standIn.Gateway.TlsPort, none));
             Assert.Throws<ArgumentOutOfRangeException>(() => new SslGatewayConnectionPool("localhost", standIn.Gateway.TlsPort, null, none));
+        }
+
+        [Fact]
+        public void ConnectionsOpenedOneAfterAnotherKeepNoSettingsWatcher()
+        {
+            // Each settings read watches appsettings.json while reloading is on (the default), and
+            // a machine allows only so many watchers (128 here).
+            Assert.True(GatewayConnection.getCtgreloadonchange());
+            using var standIn = new StandIn(tls: true);
+            int watchers = Watchers();
+            for (int i = 0; i < 20; i++)
+            {
+                new GatewayConnection("localhost", standIn.Gateway.Port).Close();
+                new SslGatewayConnection("localhost", standIn.Gateway.TlsPort, Trusting(standIn)).Close();
+            }
+            Assert.InRange(Watchers(), 0, watchers + 2);
+        }
+
+        /// <summary>The inotify handles that this process holds.</summary>
+        private static int Watchers()
+        {
+            return new System.IO.DirectoryInfo("/proc/self/fd").GetFileSystemInfos().Count(fd => fd.LinkTarget == "anon_inode:inotify");
         }
 
         [Fact]
