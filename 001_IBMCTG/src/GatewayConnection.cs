@@ -293,19 +293,28 @@ namespace IBM.CTG
 
             // Do the handshake.
             HandshakeRequest hshake = new HandshakeRequest(this.applid, this.applidQualifier);
+            // A failed handshake closes the socket before throwing, which ends the reply thread.
+            // The field is read once, because the reply thread may have cleared it already.
             try
             {
                 Flow(hshake);
             }
             catch (IOException e)
             {
+                socket?.Close();
                 GatewayException g = new GatewayException(String.Format(CultureInfo.CurrentCulture, Messages.HandshakeFlowFailed, e.Message), e);
                 Trace.Exc(this, 4355, g);
                 throw g;
             }
+            catch (Exception)
+            {
+                socket?.Close();
+                throw;
+            }
 
             if (hshake.GatewayReturnCode != GatewayReturnCode.CtgNoError)
             {
+                socket?.Close();
                 GatewayException e = new GatewayException(Messages.GetRCMessage(hshake.GatewayReturnCode));
                 Trace.Exc(this, 4356, e);
                 throw e;

@@ -330,21 +330,31 @@ namespace IBM.CTG
 
 			// Flow the handshake
             HandshakeRequest hs = new HandshakeRequest(this.applid , this.applidQualifier);
+			// A failed handshake closes the socket before the constructor throws; the reply thread
+			// then fails its read and ends. The field is read once, because the reply thread may
+			// have cleared it already.
 			try
 			{
 				Flow(hs);
 			}
 			catch (IOException ioe)
 			{
+				socket?.Close();
 				GatewayException ge =
 					new GatewayException(string.Format(CultureInfo.CurrentCulture, Messages.HandshakeFlowFailed, ioe.Message), ioe);
 				Trace.Exc(this, 4355, ge);
 				throw ge;
 			}
+			catch (Exception)
+			{
+				socket?.Close();
+				throw;
+			}
 
 			// Handshake request failed
 			if (hs.GatewayReturnCode != GatewayReturnCode.CtgNoError)
 			{
+				socket?.Close();
 				GatewayException ge = new GatewayException(Messages.GetRCMessage(hs.GatewayReturnCode));
 				Trace.Exc(this, 4356, ge);
 				throw ge;

@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using IBM.CTG;
 using Xunit;
 
@@ -24,6 +27,44 @@ namespace IBMCTG.Tests
             Assert.False(connection.IsOpen);
             Assert.Contains("CLOSE", standIn.Log);
             Assert.Throws<ObjectDisposedException>(() => connection.Flow(new EciRequest()));
+        }
+
+        [Fact]
+        public void ARefusedHandshakeLeavesNoConnectionOpen()
+        {
+            // A gateway of the test's own that answers the handshake with an error flow.
+            var listener = new TcpListener(Dns.GetHostAddresses("localhost")[0], 0);
+            listener.Start();
+            Task<bool> gateway = Task.Run(() =>
+            {
+                using TcpClient client = listener.AcceptTcpClient();
+                NetworkStream stream = client.GetStream();
+                var handshake = new BasicRequest();
+                handshake.ReadRootObject(new JavaStreamReader(stream));
+                stream.ReadExactly(new byte[handshake.DataLength]);
+                var refusal = new BasicRequest(FlowType.Error) { MessageId = handshake.MessageId, SetGatewayReturnCode = GatewayReturnCode.CtgErrWorkWasRefused };
+                refusal.WriteRootObject(new JavaStreamWriter(stream), 0);
+                // The client ends the connection, plainly or with a reset; a wait for it times out.
+                stream.ReadTimeout = 5000;
+                try
+                {
+                    stream.CopyTo(System.IO.Stream.Null);
+                }
+                catch (System.IO.IOException e) when (e.InnerException is SocketException { SocketErrorCode: SocketError.ConnectionReset })
+                {
+                }
+                return true;
+            });
+            try
+            {
+                var e = Assert.Throws<GatewayException>(() => new GatewayConnection("localhost", ((IPEndPoint)listener.LocalEndpoint).Port));
+                Assert.Equal(GatewayReturnCode.CtgErrWorkWasRefused, e.ReturnCode);
+                Assert.True(gateway.Result);
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
 
         [Fact]
