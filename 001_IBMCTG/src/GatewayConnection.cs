@@ -406,44 +406,49 @@ namespace IBM.CTG
         {
             Trace.Entry(this, 4375, "Close");
             // Locking on replyThread serializes Close with socket writes in FlowRequest and with
-            // the socket teardown in the reply thread.
-            lock (replyThread)
+            // the socket teardown in the reply thread. A pooled Close does not take it: it pulses
+            // the waiting calls, and a Flow holds its request while it waits for this lock to
+            // write, so taking both would deadlock.
+            // If this connection belongs to a pool, return ourselves to our pool and fail any calls that might be waiting.
+            if (pool != null)
             {
-                // If this connection belongs to a pool, return ourselves to our pool and fail any calls that might be waiting.
-                if (pool != null)
+                lock (requestTable)
                 {
-                    lock (requestTable)
+                    Trace.Line(this, 4403, "Failing {0} in-progress requests", requestTable.Count);
+                    foreach (GatewayRequest request in requestTable.Values)
                     {
-                        Trace.Line(this, 4403, "Failing {0} in-progress requests", requestTable.Count);
-                        foreach (GatewayRequest request in requestTable.Values)
+                        request.SetGatewayReturnCode = GatewayReturnCode.CtgErrGatewayClosed;
+                        lock (request)
                         {
-                            request.SetGatewayReturnCode = GatewayReturnCode.CtgErrGatewayClosed;
-                            lock (request)
-                            {
-                                Monitor.Pulse(request);
-                            }
+                            Monitor.Pulse(request);
                         }
                     }
-                    idleTime = DateTime.Now;
-                    pool.ReturnToPool(this);
                 }
-                // Otherwise, we're not part of a connection pool, so see how easy the connection destructor will be...
-                else if (socket != null)
+                idleTime = DateTime.Now;
+                pool.ReturnToPool(this);
+            }
+            else
+            {
+                lock (replyThread)
                 {
-                    // This is set before the close flow so that FlowRequest and the reply thread
-                    // can tell a user close from a lost link.
-                    closeCalled = true;
-                    try
+                    // Otherwise, we're not part of a connection pool, so see how easy the connection destructor will be...
+                    if (socket != null)
                     {
-                        BasicRequest request = new BasicRequest(FlowType.Close);
-                        // A message id of -1 marks the close flow. Flow never assigns -1, and the
-                        // reply thread treats -1 as the end of the connection.
-                        request.MessageId = -1;
-                        FlowRequest(request);
-                    }
-                    catch (IOException e)
-                    {
-                        Trace.Exc(this, 4377, e);
+                        // This is set before the close flow so that FlowRequest and the reply thread
+                        // can tell a user close from a lost link.
+                        closeCalled = true;
+                        try
+                        {
+                            BasicRequest request = new BasicRequest(FlowType.Close);
+                            // A message id of -1 marks the close flow. Flow never assigns -1, and the
+                            // reply thread treats -1 as the end of the connection.
+                            request.MessageId = -1;
+                            FlowRequest(request);
+                        }
+                        catch (IOException e)
+                        {
+                            Trace.Exc(this, 4377, e);
+                        }
                     }
                 }
             }

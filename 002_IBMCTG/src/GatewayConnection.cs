@@ -469,29 +469,31 @@ namespace IBM.CTG
 			Trace.Entry(this, 4375, "Close");
 
 			// replyThread serves as the lock for the socket state and for writes, which keeps
-			// Close, FlowRequest and the reply thread's teardown from interleaving.
-			lock(replyThread)
+			// Close, FlowRequest and the reply thread's teardown from interleaving. A pooled Close
+			// does not take it: it pulses the waiting requests, and a Flow holds its request
+			// while it waits for this lock to write, so taking both would deadlock.
+			// If we're using connection pooling, don't actually close
+			// the connection, just return it to the pool.
+			if (pool != null)
 			{
-				// If we're using connection pooling, don't actually close
-				// the connection, just return it to the pool.
-				if (pool != null)
+				// First, if there are any outstanding request on this
+				// connection at the moment, fail them.
+				lock(requestTable)
 				{
-					// First, if there are any outstanding request on this
-					// connection at the moment, fail them.
-					lock(requestTable)
+					Trace.Line(this, 4403, "Failing {0} in-progress requests", requestTable.Count);
+					foreach (GatewayRequest request in requestTable.Values)
 					{
-						Trace.Line(this, 4403, "Failing {0} in-progress requests", requestTable.Count);
-						foreach (GatewayRequest request in requestTable.Values)
-						{
-							request.SetGatewayReturnCode = GatewayReturnCode.CtgErrGatewayClosed;
-							lock (request) { Monitor.Pulse(request); }
-						}
+						request.SetGatewayReturnCode = GatewayReturnCode.CtgErrGatewayClosed;
+						lock (request) { Monitor.Pulse(request); }
 					}
-					
-					idleTime = DateTime.Now;
-					pool.ReturnToPool(this);
 				}
-				else
+				
+				idleTime = DateTime.Now;
+				pool.ReturnToPool(this);
+			}
+			else
+			{
+				lock(replyThread)
 				{
 					if (socket != null)
 					{

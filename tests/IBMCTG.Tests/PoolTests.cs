@@ -138,6 +138,45 @@ namespace IBMCTG.Tests
         }
 
         [Fact]
+        public void ReturningAConnectionFailsARequestThatIsBeingSent()
+        {
+            using var standIn = new StandIn();
+            var pool = new GatewayConnectionPool("localhost", standIn.Gateway.Port, new ConnectionPoolProperties(1, 1));
+            GatewayConnection connection = pool.GetConnection();
+            Exception failure = null;
+            var flow = new Thread(() =>
+            {
+                try { connection.Flow(new EciRequest { Program = "ECHO" }); }
+                catch (Exception e) { failure = e; }
+            });
+            var close = new Thread(() => connection.Close());
+            FixedTraceParent.Entered = new ManualResetEventSlim();
+            FixedTraceParent.Hold = new ManualResetEventSlim();
+            bool ended = false;
+            try
+            {
+                // The request is being sent, held in its trace parent, when Close starts.
+                flow.Start();
+                Assert.True(FixedTraceParent.Entered.Wait(5000));
+                close.Start();
+                Thread.Sleep(300);
+                FixedTraceParent.Hold.Set();
+
+                ended = close.Join(5000) && flow.Join(5000);
+                Assert.True(ended, "Close and Flow deadlocked");
+                Assert.Equal(GatewayReturnCode.CtgErrGatewayClosed, Assert.IsType<GatewayException>(failure).ReturnCode);
+                Assert.Same(connection, pool.GetConnection());
+            }
+            finally
+            {
+                FixedTraceParent.Hold = null;
+                // A deadlocked connection would hang the pool's Close too.
+                if (ended)
+                    pool.Close();
+            }
+        }
+
+        [Fact]
         public void CloseWithATimeoutWaitsForLentConnections()
         {
             using var standIn = new StandIn();

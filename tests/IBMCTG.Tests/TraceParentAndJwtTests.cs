@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Threading;
 using IBM.CTG;
 using Xunit;
 
@@ -10,8 +11,16 @@ namespace IBMCTG.Tests
     {
         public const string Value = "00-0af7651916cd43dd8448eb211c80319c-b7ad6b7169203331-01";
 
+        /// <summary>When a test sets Hold, each call sets Entered and then waits for Hold.</summary>
+        internal static ManualResetEventSlim Hold, Entered;
+
         public string getTraceParent(string requestEvent)
         {
+            if (Hold != null)
+            {
+                Entered.Set();
+                Hold.Wait();
+            }
             return Value;
         }
     }
