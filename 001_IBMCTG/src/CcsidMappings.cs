@@ -394,21 +394,43 @@ namespace IBM.CTG
             encToCcsid.Add("MS932", 943);
             encToCcsid.Add("MS936", 1386);
             encToCcsid.Add("MS949", 1363);
+            // .NET's name for the Korean Windows code page, which no name above reaches.
+            encToCcsid.Add("KS_C_5601-1987", 1363);
 
             // Now create the reverse map. Don't do anything about conflicts
             foreach (KeyValuePair<String, int> entry in encToCcsid)
             {
-                // The first name seen for a CCSID wins, and later names for it are skipped without
-                // error. Dictionary does not promise insertion-order enumeration. Example with
-                // insertion order: 1208 is added as UTF-8, then UTF-8J and UTF8, so 1208 maps back
-                // to UTF-8.
+                // The first name seen for a CCSID wins, unless the runtime does not know it and a
+                // later name it knows comes along: 943 maps back to SHIFT_JIS, not IBM-943.
+                // Dictionary does not promise insertion-order enumeration. Example with insertion
+                // order: 1208 is added as UTF-8, then UTF-8J and UTF8, so 1208 maps back to UTF-8.
                 if (!ccsidToEnc.ContainsKey(entry.Value))
                 {
                     ccsidToEnc.Add(entry.Value, entry.Key);
                 }
+                else if (!IsKnownEncoding(ccsidToEnc[entry.Value]) && IsKnownEncoding(entry.Key))
+                {
+                    ccsidToEnc[entry.Value] = entry.Key;
+                }
             }
 
             Trace.Exit(typeof(CcsidMappings), 0x1901, "static CcsidMappings");
+        }
+
+        /// <summary>
+        /// Whether Encoding.GetEncoding knows the name.
+        /// </summary>
+        private static bool IsKnownEncoding(String name)
+        {
+            try
+            {
+                System.Text.Encoding.GetEncoding(name);
+                return true;
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
         }
 
         /// <summary>

@@ -377,17 +377,35 @@ namespace IBM.CTG {
 			encToCcsid.Add("MS932", 943);
 			encToCcsid.Add("MS936", 1386);
 			encToCcsid.Add("MS949", 1363);
+			// .NET's name for the Korean Windows code page, which no name above reaches.
+			encToCcsid.Add("KS_C_5601-1987", 1363);
 
 			// Build the inverted dictionary
+			System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
 			foreach (var mapping in encToCcsid) {
-				// Only the first name enumerated for a CCSID is kept. Later aliases are skipped
-				// instead of overwriting it, so the Add below cannot hit a duplicate.
+				// The first name enumerated for a CCSID is kept, unless .NET does not know it and a
+				// later alias it knows comes along: 943 maps back to SHIFT_JIS, not IBM-943. A CCSID
+				// that no known name reaches keeps its first name.
 				if (!ccsidToEnc.ContainsKey(mapping.Value)) {
 					ccsidToEnc.Add(mapping.Value, mapping.Key);
+				} else if (!IsKnownEncoding(ccsidToEnc[mapping.Value]) && IsKnownEncoding(mapping.Key)) {
+					ccsidToEnc[mapping.Value] = mapping.Key;
 				}
 			}
 
 			Trace.Exit(typeof(CcsidMappings), 6401, "static CcsidMappings"); // Internal method, no return val
+		}
+
+		/// <summary>
+		/// Whether Encoding.GetEncoding, with the code-page provider registered, knows the name.
+		/// </summary>
+		private static bool IsKnownEncoding(string name) {
+			try {
+				System.Text.Encoding.GetEncoding(name);
+				return true;
+			} catch (System.ArgumentException) {
+				return false;
+			}
 		}
 
 		/// <summary>

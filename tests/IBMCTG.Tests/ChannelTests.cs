@@ -77,13 +77,17 @@ namespace IBMCTG.Tests
         }
 
         [Fact]
-        public void CharBytesInCcsid37ReadBackAsTheirText()
+        public void CharBytesReadBackAsTheirTextInTheirCcsid()
         {
             var channel = new Channel("CHAN");
             // "HELLO" in EBCDIC code page 37.
             Container c = channel.CreateContainer("EBCDIC", new byte[] { 0xC8, 0xC5, 0xD3, 0xD3, 0xD6 }, 37);
             Assert.Equal("HELLO", c.GetCharData());
             Assert.Equal(37, c.Ccsid);
+
+            // CCSIDs whose first name in the table is unknown to .NET: Japanese and Korean.
+            Assert.Equal("\u65e5\u672c", channel.CreateContainer("SJIS", new byte[] { 0x93, 0xFA, 0x96, 0x7B }, 943).GetCharData());
+            Assert.Equal("\ud55c", channel.CreateContainer("KOREAN", new byte[] { 0xC7, 0xD1 }, 1363).GetCharData());
         }
 
         private static string[] Sorted(string[] names)
