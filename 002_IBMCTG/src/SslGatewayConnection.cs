@@ -126,7 +126,8 @@ namespace IBM.CTG
 			Trace.Entry(this, 5378, "CompleteConnection", networkStream, remainingTimeoutMs);
 			Trace.Line(this, 5382, "ClientCertificates={0}, GatewayCertificateValidationCallback={1}, ClientCertificateSelectionCallback={2}, EnabledSslProtocols={3}", sslProps.ClientCertificates, sslProps.GatewayCertificateValidationCallback, sslProps.ClientCertificateSelectionCallback, sslProps.EnabledSslProtocols);
 			sslStream = new SslStream(networkStream, false, sslProps.GatewayCertificateValidationCallback, sslProps.ClientCertificateSelectionCallback);
-			IAsyncResult result = sslStream.BeginAuthenticateAsClient(HostName, sslProps.ClientCertificates, sslProps.EnabledSslProtocols, false, null, null);
+			// The gateway's certificate is also checked for revocation.
+			IAsyncResult result = sslStream.BeginAuthenticateAsClient(HostName, sslProps.ClientCertificates, sslProps.EnabledSslProtocols, true, null, null);
 			if (remainingTimeoutMs > 0)
 			{
 				if (!result.AsyncWaitHandle.WaitOne(remainingTimeoutMs, false))
