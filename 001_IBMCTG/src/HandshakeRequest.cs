@@ -53,15 +53,15 @@ namespace IBM.CTG
         {
             Trace.Entry(this, 5634, "WriteObject", writer);
             // Split the culture name...
-            string cultureStr = culture.Name;
-            // The first two characters of the culture name are taken as the language, so this
-            // assumes a name with at least two characters.
-            writer.WriteUTF(cultureStr.Substring(0, 2));
-            if (cultureStr.Contains("-"))
+            string[] cultureParts = culture.Name.Split('-');
+            // The first subtag of the culture name is the language; the invariant culture, whose
+            // name is empty, gives an empty one.
+            writer.WriteUTF(cultureParts[0]);
+            if (cultureParts.Length > 1)
             {
-                // The region is assumed to be the two characters after a two-letter language and a
-                // hyphen. For example, "en-US" gives "US".
-                writer.WriteUTF(cultureStr.Substring(3, 2));
+                // The region is the last subtag. For example, "en-US" gives "US" and "zh-Hans-CN"
+                // gives "CN".
+                writer.WriteUTF(cultureParts[cultureParts.Length - 1]);
             }
             else
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -27,6 +28,19 @@ namespace IBMCTG.Tests
             Assert.False(connection.IsOpen);
             Assert.Contains("CLOSE", standIn.Log);
             Assert.Throws<ObjectDisposedException>(() => connection.Flow(new EciRequest()));
+
+            // The invariant culture, whose name is empty, sends no language or region.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+                standIn.Connect().Close();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Contains("HANDSHAKE language= region= applid=", standIn.Log);
         }
 
         [Fact]
