@@ -78,9 +78,9 @@ namespace IBM.CTG
             // even when parsing is skipped.
             byte[] buffer = reader.ReadBytes(length);
             int offset = 0;
-            // Records are parsed only on a zero return code; any other code, including
-            // ECI_ERR_MORE_SYSTEMS, leaves Servers unchanged.
-            if (eciReturnCode == ECI_NO_ERROR)
+            // Records are parsed on a zero return code and on ECI_ERR_MORE_SYSTEMS, whose records
+            // are the first of the systems; any other code leaves Servers unchanged.
+            if (eciReturnCode == ECI_NO_ERROR || eciReturnCode == ECI_ERR_MORE_SYSTEMS)
             {
                 // Clearing first keeps a repeated read from appending duplicates.
                 servers.Clear();
