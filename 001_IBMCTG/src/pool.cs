@@ -503,6 +503,14 @@ namespace IBM.CTG
         connAttempts--;
       }
 
+      // Close may have run while the lock was released; the new connection then joins no pool.
+      if (closing) {
+        Trace.Line(this, 7226, "Connection pool is closing, closing the new connection");
+        conn.Close();
+        Trace.Exit(this, 7203, "OpenConnection");
+        return;
+      }
+
       conn.ConnectionPool = this;
       allConns.Add(conn);
       freeConns.Push(conn);
@@ -543,7 +551,8 @@ namespace IBM.CTG
         else if (!conn.IsOpen) {
           Trace.Line(this, 7207, "Connection is closed, removing from pool");
           RemoveConnection(conn);
-          Monitor.Pulse(freeConns);
+          // Both a borrower and the pool thread may be waiting; each must see the room this makes.
+          Monitor.PulseAll(freeConns);
         }
         else if (freeConns.Contains(conn)) {
           Trace.Line(this, 7208, "Connection is already in pool");
@@ -609,7 +618,7 @@ namespace IBM.CTG
             // This loop refills the pool to MinConnections, including after an idle or aged
             // removal left it short, but never past MaxConnections. A connect failure is only
             // traced, and the next pass of the outer loop tries again.
-            while (allConns.Count < poolProps.MinConnections && allConns.Count + connAttempts < poolProps.MaxConnections) {
+            while (!closing && allConns.Count < poolProps.MinConnections && allConns.Count + connAttempts < poolProps.MaxConnections) {
               Trace.Line(this, 7215, "Total connections={0} is below min={1}",
                          allConns.Count, poolProps.MinConnections);
               OpenConnection(poolProps.ConnectTimeout);
@@ -620,6 +629,11 @@ namespace IBM.CTG
           }
           catch (GatewayException e) {
             Trace.Exc(this, 7224, e);
+          }
+
+          // Close may have run while OpenConnection released the lock, and its pulse is gone.
+          if (closing) {
+            break;
           }
 
           // waitTime is in seconds. int.MaxValue stands for no idle deadline and leads to an
@@ -676,7 +690,12 @@ namespace IBM.CTG
             // changes the stack.
             foreach (GatewayConnection conn in remList) {
               conn.ConnectionPool = null;
-              conn.Close();
+              try {
+                conn.Close();
+              }
+              catch (GatewayException e) {
+                Trace.Exc(this, 7227, e);
+              }
               RemoveConnection(conn);
             }
             remList.Clear();

@@ -177,6 +177,82 @@ namespace IBMCTG.Tests
         }
 
         [Fact]
+        public void AWaitingBorrowerGetsTheRoomThatAFailedConnectionLeaves()
+        {
+            using var standIn = new StandIn();
+            var pool = new GatewayConnectionPool("localhost", standIn.Gateway.Port, new ConnectionPoolProperties(1, 2));
+            try
+            {
+                GatewayConnection failing = pool.GetConnection();
+                pool.GetConnection();
+                GatewayConnection borrowed = null;
+                var borrower = new Thread(() =>
+                {
+                    try { borrowed = pool.GetConnection(); }
+                    catch (ObjectDisposedException) { }
+                });
+                borrower.Start();
+                Thread.Sleep(300);
+
+                // The pool thread waits too, and the failed connection leaves the pool at its minimum.
+                Socket(failing).Shutdown(SocketShutdown.Both);
+
+                Assert.True(borrower.Join(5000), "The borrower was not woken");
+                Assert.Equal(2, borrowed.ListSystems().Count);
+            }
+            finally
+            {
+                pool.Close();
+            }
+        }
+
+        [Fact]
+        public void CloseWhileThePoolThreadOpensAConnectionClosesThatConnection()
+        {
+            using var standIn = new StandIn();
+            var pool = new HeldPool("localhost", standIn.Gateway.Port, new ConnectionPoolProperties(1, 1));
+            GatewayConnection first = pool.GetConnection();
+            first.Close();
+            pool.Hold = true;
+            Socket(first).Shutdown(SocketShutdown.Both);
+            Assert.True(pool.Opening.Wait(5000));
+
+            var close = System.Threading.Tasks.Task.Run(() => pool.Close());
+            Thread.Sleep(300);
+            pool.Release.Set();
+
+            Assert.True(close.Wait(5000), "Close hung");
+            Assert.Equal(0, pool.ConnectionCount);
+            Assert.True(StandIn.Eventually(() => pool.Opened != null && !pool.Opened.IsOpen));
+        }
+
+        private static Socket Socket(GatewayConnection connection)
+        {
+            return (Socket)typeof(GatewayConnection).GetField("socket", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection);
+        }
+
+        /// <summary>A pool whose next opening, once Hold is set, waits for Release.</summary>
+        private sealed class HeldPool : GatewayConnectionPool
+        {
+            public readonly ManualResetEventSlim Opening = new ManualResetEventSlim(), Release = new ManualResetEventSlim();
+            public volatile bool Hold;
+            public GatewayConnection Opened;
+
+            public HeldPool(string hostName, int port, ConnectionPoolProperties properties) : base(hostName, port, properties)
+            {
+            }
+
+            internal override GatewayConnection CreateConnection(int timeout)
+            {
+                if (!Hold)
+                    return base.CreateConnection(timeout);
+                Opening.Set();
+                Release.Wait();
+                return Opened = base.CreateConnection(timeout);
+            }
+        }
+
+        [Fact]
         public void CloseWithATimeoutWaitsForLentConnections()
         {
             using var standIn = new StandIn();
@@ -208,8 +284,7 @@ namespace IBMCTG.Tests
                 z.Close();
 
                 // The middle connection of the free stack fails.
-                var socket = (Socket)typeof(GatewayConnection).GetField("socket", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(y);
-                socket.Shutdown(SocketShutdown.Both);
+                Socket(y).Shutdown(SocketShutdown.Both);
 
                 Assert.True(StandIn.Eventually(() => pool.ConnectionCount == 2));
                 Assert.Same(z, pool.GetConnection());
