@@ -30,7 +30,6 @@ namespace IBM.CTG
         private DateTime openTime;
         private DateTime idleTime;
         private string tracingProgram = null;
-        private string traceParent = null;
 
         // Because we create an instance of this class ourselves, we need a way to prevent the default
         // constructor from being available.
@@ -597,7 +596,8 @@ namespace IBM.CTG
                 {
                     Type traceParentProgram = Type.GetType(tracingProgram);
                     TraceParentInterface trace = (TraceParentInterface)Activator.CreateInstance(traceParentProgram);
-                    traceParent = trace.getTraceParent(request.FlowType.ToString());
+                    // A local, because threads flowing at once on this connection each need their own.
+                    string traceParent = trace.getTraceParent(request.FlowType.ToString());
                     Trace.Line(this, 4381, "traceParent  is " + traceParent);
 
                     if (request.GetType() == typeof(EciRequest))

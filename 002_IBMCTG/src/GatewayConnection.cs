@@ -49,7 +49,6 @@ namespace IBM.CTG
         protected static bool ctgReloadonchange = Convert.ToBoolean(Environment.GetEnvironmentVariable("CTG_RELOAD_ON_CHANGE") ?? "true");
 
         private string tracingProgram;
-        private string traceParent;
 
         #region Class Declarations
         internal GatewayConnection() { }
@@ -709,8 +708,9 @@ namespace IBM.CTG
                 try
                 {
                     TraceParentInterface obj = (TraceParentInterface)Activator.CreateInstance(Type.GetType(tracingProgram));
-                    traceParent = obj.getTraceParent(request.FlowType.ToString());
-                    Trace.Line(this, 4381, "traceParent  is " + this.traceParent);
+                    // A local, because threads flowing at once on this connection each need their own.
+                    string traceParent = obj.getTraceParent(request.FlowType.ToString());
+                    Trace.Line(this, 4381, "traceParent  is " + traceParent);
                     
                     // For an EciRequest, pass the traceParent on with the request
                     if (request.GetType() == typeof(EciRequest))
