@@ -478,10 +478,10 @@ namespace IBM.CTG
 				if (!isDisposed)
 				{
 					// Dispose ourselves of any outstanding containers
-					var keys = new Container[containers.Count];
-					containers.Values.CopyTo(keys, 0);
-					foreach (var item in keys) {
-						item.Dispose();
+					var allContainers = new Container[containers.Count];
+					containers.Values.CopyTo(allContainers, 0);
+					foreach (var container in allContainers) {
+						container.Dispose();
 					}
 
 					// Mark as disposed and suppress calls to the (currently non-existent) finalizer

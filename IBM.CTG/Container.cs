@@ -181,14 +181,14 @@ namespace IBM.CTG
                 // a 5000-character string appears as "string[5000]".
                 if((int)Trace.TraceLevel >= (int)System.Diagnostics.TraceLevel.Info)
                 {
-                    String retString = charData;
-                    if (retString != null && retString.Length > Trace.DataDumpLength)
+                    String tracedData = charData;
+                    if (tracedData != null && tracedData.Length > Trace.DataDumpLength)
                     {
-                        retString = String.Format(
+                        tracedData = String.Format(
                             CultureInfo.InvariantCulture,
-                            "string[{0}]", retString.Length);
+                            "string[{0}]", tracedData.Length);
                     }
-                    Trace.Exit(this, 0x1805, "GetCharData", retString);
+                    Trace.Exit(this, 0x1805, "GetCharData", tracedData);
                 }
                 retVal = charData;
             }
@@ -250,14 +250,14 @@ namespace IBM.CTG
             // by length alone, as in GetCharData.
             if((int)Trace.TraceLevel >= (int)System.Diagnostics.TraceLevel.Info)
             {
-                String retString = charData;
-                if (retString != null && retString.Length > Trace.DataDumpLength)
+                String tracedData = charData;
+                if (tracedData != null && tracedData.Length > Trace.DataDumpLength)
                 {
-                    retString = String.Format(
+                    tracedData = String.Format(
                         CultureInfo.InvariantCulture,
-                        "string[{0}]", retString.Length);
+                        "string[{0}]", tracedData.Length);
                 }
-                Trace.Entry(this, 0x1808, "SetData", new Object[] {retString});
+                Trace.Entry(this, 0x1808, "SetData", new Object[] {tracedData});
             }
             lock (lockObj)
             {

@@ -25,9 +25,9 @@ namespace IBM.CTG
         private short timeout;
         private string traceParent;
         private string jwtToken;
-        private SupportedSecurityTokens TokenType;
+        private SupportedSecurityTokens tokenType;
         private string adapterId;
-        private int MAX_JWT_LENGTH = 4096;
+        private int maxJwtLength = 4096;
         private readonly object lockObj = new object();
 
         /// <summary>
@@ -234,17 +234,17 @@ namespace IBM.CTG
             string val = System.Environment.GetEnvironmentVariable("CTG_JWT_MAX_LENGTH");
             if (val != null)
             {
-                MAX_JWT_LENGTH = int.Parse(val);
+                maxJwtLength = int.Parse(val);
             }
 
-            if (tokenValue.Length > MAX_JWT_LENGTH)
+            if (tokenValue.Length > maxJwtLength)
             {
-                ArgumentOutOfRangeException e = new ArgumentOutOfRangeException("array", string.Format(System.Globalization.CultureInfo.CurrentCulture, Messages.ArgumentOutOfRange_SetJWTToken, MAX_JWT_LENGTH));
+                ArgumentOutOfRangeException e = new ArgumentOutOfRangeException("array", string.Format(System.Globalization.CultureInfo.CurrentCulture, Messages.ArgumentOutOfRange_SetJWTToken, maxJwtLength));
                 Trace.Exc(this, 4869, e);
                 throw e;
             }
             jwtToken = tokenValue;
-            TokenType = SupportedSecurityTokens.JWT_TOKEN;
+            tokenType = SupportedSecurityTokens.JWT_TOKEN;
         }
 
         /// <summary>
@@ -531,12 +531,12 @@ namespace IBM.CTG
             // The token block is sent only once SetJWTToken has set the token type. It holds the
             // version mask, the token type and the length-prefixed token, and -1 marks its
             // absence.
-            if (TokenType == SupportedSecurityTokens.JWT_TOKEN && jwtToken != null)
+            if (tokenType == SupportedSecurityTokens.JWT_TOKEN && jwtToken != null)
             {
                 // Add the JWT token value
                 Trace.Line(this, 4884, "JWT Request with token length={0} Server={1} User={2} Program={3}", jwtToken.Length, ServerName, UserId, Program);
                 writer.WriteInt(ProductVersionMask);
-                writer.WriteInt((int)TokenType);
+                writer.WriteInt((int)tokenType);
                 writer.WriteInt(jwtToken.Length);
                 writer.WritePaddedString(jwtToken, jwtToken.Length);
             }

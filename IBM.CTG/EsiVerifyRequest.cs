@@ -205,8 +205,8 @@ namespace IBM.CTG
             int hour = reader.ReadInt();
             int minute = reader.ReadInt();
             int second = reader.ReadInt();
-            int hundreds = reader.ReadInt();
-            Trace.Line(this, 6666, "Timestamp data read, Year: {0}, Month: {1}, Day: {2}, Hour: {3}, Minute: {4}, Second: {5}, Hundreth: {6}", new object[] { year, month, day, hour, minute, second, hundreds });
+            int hundredths = reader.ReadInt();
+            Trace.Line(this, 6666, "Timestamp data read, Year: {0}, Month: {1}, Day: {2}, Hour: {3}, Minute: {4}, Second: {5}, Hundreth: {6}", new object[] { year, month, day, hour, minute, second, hundredths });
             DateTime result;
             // A year of 0 is treated as "no expiry" only for the expiry timestamp. For the other
             // timestamps, the DateTime constructor throws on year 0.
@@ -218,8 +218,8 @@ namespace IBM.CTG
             else
             {
                 // The month is zero-based on the stream and hundredths are converted to
-                // milliseconds. For example, month 0 with hundreds 45 becomes January with 450 ms.
-                result = new DateTime(year, month + 1, day, hour, minute, second, hundreds * 10);
+                // milliseconds. For example, month 0 with hundredths 45 becomes January with 450 ms.
+                result = new DateTime(year, month + 1, day, hour, minute, second, hundredths * 10);
             }
             Trace.Exit(this, 6665, "ReadDateTime", result);
             return result;

@@ -88,17 +88,17 @@ namespace IBM.CTG
         {
             Trace.Entry(this, 5636, "ReadObject", reader);
             // Reconstruct the culture from the fields passed across...
-            string country = reader.ReadUTF();
-            string locale = reader.ReadUTF();
+            string language = reader.ReadUTF();
+            string region = reader.ReadUTF();
             string vendor = reader.ReadUTF();
             // An empty second field means a culture built from the language alone.
-            if (locale.Length > 0)
+            if (region.Length > 0)
             {
-                culture = new CultureInfo(country + "-" + locale);
+                culture = new CultureInfo(language + "-" + region);
             }
             else
             {
-                culture = new CultureInfo(country);
+                culture = new CultureInfo(language);
             }
 
             // Read the environment info

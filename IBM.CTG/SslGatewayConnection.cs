@@ -92,26 +92,26 @@ namespace IBM.CTG
 			// when this constructor returns or throws.
 			//
 			using PhysicalFileProvider settingsFiles = new PhysicalFileProvider(Directory.GetCurrentDirectory());
-			string csSslProtocolsString = new ConfigurationBuilder().SetFileProvider(settingsFiles)
+			string sslProtocols = new ConfigurationBuilder().SetFileProvider(settingsFiles)
 				.AddJsonFile("appsettings.json", optional: false, reloadOnChange: GatewayConnection.getCtgreloadonchange())
 				.Build()["CtgSslProtocols"];
 				
-			if (csSslProtocolsString != null)
+			if (sslProtocols != null)
 			{
-				if (Enum.IsDefined(typeof(SslProtocols), csSslProtocolsString))
+				if (Enum.IsDefined(typeof(SslProtocols), sslProtocols))
 				{
-					sslProps.EnabledSslProtocols = (SslProtocols)Enum.Parse(typeof(SslProtocols), csSslProtocolsString);
+					sslProps.EnabledSslProtocols = (SslProtocols)Enum.Parse(typeof(SslProtocols), sslProtocols);
 				}
 				else
 				{
-					ClientConfigurationException cce = new ClientConfigurationException(string.Format(CultureInfo.CurrentCulture, Messages.ArgumentOutOfRange_BadValue, "CtgSslProtocols", csSslProtocolsString));
+					ClientConfigurationException cce = new ClientConfigurationException(string.Format(CultureInfo.CurrentCulture, Messages.ArgumentOutOfRange_BadValue, "CtgSslProtocols", sslProtocols));
 					Trace.Exc(this, 5382, cce);
 					throw cce;
 				}
 
 				if (sslProps.EnabledSslProtocols == SslProtocols.None)
 				{
-					ClientConfigurationException cce = new ClientConfigurationException(string.Format(CultureInfo.CurrentCulture, Messages.ArgumentOutOfRange_BadValue, "CtgSslProtocols", csSslProtocolsString));
+					ClientConfigurationException cce = new ClientConfigurationException(string.Format(CultureInfo.CurrentCulture, Messages.ArgumentOutOfRange_BadValue, "CtgSslProtocols", sslProtocols));
 					Trace.Exc(this, 5383, cce);
 					throw cce;
 				}
