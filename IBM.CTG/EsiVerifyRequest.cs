@@ -61,7 +61,7 @@ namespace IBM.CTG
         public String Password { get; set; }
 
         /// <summary>
-        /// Gets the date the password was verified. This value is only returned if the ESI request returns with a code of <see cref="EsiReturnCode.EsiOk"/>.
+        /// Gets the date the password was verified. This value is only returned if the ESI request returns with a code of <see cref="EsiReturnCode.EsiNoError"/>.
         /// </summary>
         public DateTime? LastVerified
         {
@@ -69,7 +69,7 @@ namespace IBM.CTG
         }
 
         /// <summary>
-        /// Gets the date the password was last accessed for a signon request. This value is only returned if the ESI request returns with a code of <see cref="EsiReturnCode.EsiOk"/>.
+        /// Gets the date the password was last accessed for a signon request. This value is only returned if the ESI request returns with a code of <see cref="EsiReturnCode.EsiNoError"/>.
         /// </summary>
         public DateTime? LastAccessed
         {
@@ -78,7 +78,7 @@ namespace IBM.CTG
 
         /// <summary>
         /// Gets the date the password expires. This value is only returned if the ESI request returns with a
-        /// code of <see cref="EsiReturnCode.EsiOk"/>.
+        /// code of <see cref="EsiReturnCode.EsiNoError"/>.
         /// If there is no expiration date, for the password then this value will be <see cref="DateTime.MinValue"/> and <see cref="EsiVerifyRequest.PasswordExpiresSet" /> will be false.
         /// This method of determining if the password has an expiry date, needs to be checked agains <see cref="EsiVerifyRequest.PasswordExpiresSet" />.
         /// </summary>
@@ -89,7 +89,7 @@ namespace IBM.CTG
 
         /// <summary>
         /// Gets whether the password expires. This value is only returned if the ESI request returns with a
-        /// code of <see cref="EsiReturnCode.EsiOk"/>.
+        /// code of <see cref="EsiReturnCode.EsiNoError"/>.
         /// This method of determining if the password has an expiry date, needs to be checked with this property.
         /// </summary>
         public bool? PasswordExpiresSet
@@ -98,7 +98,7 @@ namespace IBM.CTG
         }
 
         /// <summary>
-        /// Gets the invalid count of the ESI request. This value is only returned if the ESI request returns with a code of <see cref="EsiReturnCode.EsiOk"/>.
+        /// Gets the invalid count of the ESI request. This value is only returned if the ESI request returns with a code of <see cref="EsiReturnCode.EsiNoError"/>.
         /// </summary>
         public int? InvalidCount
         {

@@ -370,7 +370,7 @@ namespace IBM.CTG
 
 		/// <summary>
 		/// Completes the connection to the Gateway after a socket has been established.  For example, this method
-		/// is overridden by the SSLGatewayConnection class to provide SSL handshaking via an SslStream over the
+		/// is overridden by the SslGatewayConnection class to provide SSL handshaking via an SslStream over the
 		/// provided networkStream.
 		/// </summary>
 		/// <param name="networkStream">The NetworkStream associated with a connected socket</param>
@@ -636,11 +636,11 @@ namespace IBM.CTG
 		/// <summary>
 		/// Returns a list of servers on the gateway
 		/// </summary>
-		/// <returns>List of NamedCicsServer</returns>
+		/// <returns>List of CicsServer</returns>
 		/// <remarks>
 		/// <para>
-		/// The returned list contains instances of the <seealso cref="NamedCicsServer"/> class
-		/// which encapsulates host:port pairs.
+		/// The returned list contains instances of the <seealso cref="CicsServer"/> structure
+		/// which holds a server's name and description.
 		/// </para>
 		/// </remarks>
 		/// <exception cref="GatewayException">Thrown when an error occurs whilst retrieving the list of servers</exception>
