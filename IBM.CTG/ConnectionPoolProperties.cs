@@ -52,7 +52,7 @@ namespace IBM.CTG
         /// MinConnections and 2147483647 for MaxConnections.
         /// </summary>
         public ConnectionPoolProperties()
-            : this(1, 2147483647)
+            : this(1, int.MaxValue)
         {
         }
 

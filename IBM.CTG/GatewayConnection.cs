@@ -125,10 +125,10 @@ namespace IBM.CTG
 			else
 				gwyHost = hostName;
 
-			if (port < 1 || port > 65535)
+			if (port < 1 || port > IPEndPoint.MaxPort)
 			{
 				ArgumentOutOfRangeException aoore = new ArgumentOutOfRangeException("port", string.Format(
-					CultureInfo.CurrentCulture, Messages.ArgumentOutOfRange_Range, "port", 1, 65535));
+					CultureInfo.CurrentCulture, Messages.ArgumentOutOfRange_Range, "port", 1, IPEndPoint.MaxPort));
 				Trace.Exc(this, 4389, aoore);
 				throw aoore;
 			}
@@ -240,7 +240,7 @@ namespace IBM.CTG
 				{
 					// This is the Winsock timed-out code, raised when the name lookup does not
 					// finish in time.
-					SocketException se = new SocketException(10060);
+					SocketException se = new SocketException((int)SocketError.TimedOut);
 					Trace.Exc(this, 4386, se);
 					throw se;      
 				}
@@ -253,7 +253,7 @@ namespace IBM.CTG
 			{
 				// This is the Winsock host-not-found code, raised when the lookup returns no
 				// addresses.
-				SocketException se = new SocketException(11001);
+				SocketException se = new SocketException((int)SocketError.HostNotFound);
 				Trace.Exc(this, 4387, se);
 				throw se;
 			}
@@ -279,7 +279,7 @@ namespace IBM.CTG
 				{
 					// We're out of time!
 					socket.Close();
-					SocketException se = new SocketException(10060);
+					SocketException se = new SocketException((int)SocketError.TimedOut);
 					Trace.Exc(this, 4385, se);
 					throw se;
 				}
@@ -288,7 +288,7 @@ namespace IBM.CTG
 				{
 					// We're out of time!
 					socket.Close();
-					SocketException se = new SocketException(10060);
+					SocketException se = new SocketException((int)SocketError.TimedOut);
 					Trace.Exc(this, 4384, se);
 					throw se;
 				}
@@ -300,7 +300,7 @@ namespace IBM.CTG
 				{
 					// We're out of time!
 					socket.Close();
-					SocketException se = new SocketException(10060);
+					SocketException se = new SocketException((int)SocketError.TimedOut);
 					Trace.Exc(this, 4401, se);
 					throw se;
 				}

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
+using System.Net;
 using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Threading;
@@ -86,10 +87,10 @@ namespace IBM.CTG
         throw e;
       }
 
-      if (port < 1 || port > 65535) {
+      if (port < 1 || port > IPEndPoint.MaxPort) {
         ArgumentOutOfRangeException e = new ArgumentOutOfRangeException("port",
           string.Format(CultureInfo.CurrentCulture, Messages.ArgumentOutOfRange_Range,
-                        "port", 1, 65535));
+                        "port", 1, IPEndPoint.MaxPort));
         Trace.Exc(this, 7170, e);
         throw e;
       }
@@ -320,8 +321,8 @@ namespace IBM.CTG
 
       DateTime start = DateTime.Now;
 
-      // 0x7fffffff milliseconds is the maximum for a wait.
-      if (timeout < 0x7fffffff / 1000) {
+      // int.MaxValue milliseconds is the maximum for a wait.
+      if (timeout < int.MaxValue / 1000) {
         timeout = timeout * 1000;
       }
 
@@ -381,7 +382,7 @@ namespace IBM.CTG
         // Close(int) waits only once, until ReturnToPool pulses after the last connection comes
         // back or until closeTimeout passes. Close() then runs either way.
         if (freeConns.Count < allConns.Count) {
-          if (closeTimeout < 0x7fffffff / 1000) {
+          if (closeTimeout < int.MaxValue / 1000) {
             closeTimeout = closeTimeout * 1000;
           }
           Trace.Line(this, 7191,
@@ -700,7 +701,7 @@ namespace IBM.CTG
             }
             remList.Clear();
           }
-          else if (waitTime > 0x7fffffff / 1000) {
+          else if (waitTime > int.MaxValue / 1000) {
             Trace.Line(this, 7225, "Sleeping");
             Monitor.Wait(freeConns);
           }

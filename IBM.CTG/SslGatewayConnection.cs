@@ -133,7 +133,7 @@ namespace IBM.CTG
 				if (!result.AsyncWaitHandle.WaitOne(remainingTimeoutMs, false))
 				{
 					sslStream.Close();
-					SocketException se = new SocketException(10060);
+					SocketException se = new SocketException((int)SocketError.TimedOut);
 					Trace.Exc(this, 5380, se);
 					throw se;
 				}
