@@ -431,7 +431,7 @@ namespace IBM.CTG
                     // placeholders.
                     writer.WriteInt((int)extendMode);
                     writer.WriteInt(this.LuwToken);
-                    writer.WriteInt((int)0);
+                    writer.WriteInt(0);
                     writer.WriteBool(false);
 
                     // The server name is written as a length prefix followed by its text. A null

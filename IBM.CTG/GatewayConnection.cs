@@ -867,7 +867,7 @@ namespace IBM.CTG
 						// The Dictionary indexer throws KeyNotFoundException for an unknown id.
 						// The matching catch below then skips that reply's DataLength bytes so the
 						// stream stays aligned on the next message.
-						gr = (GatewayRequest)requestTable[br.MessageId];
+						gr = requestTable[br.MessageId];
 						requestTable.Remove(br.MessageId);
 					}
 
