@@ -1,6 +1,6 @@
 // STAND-IN: this is not the gateway daemon, nor the servers behind it. It is a small program
-// that speaks the same wire format (shared/PLAN.md, "Wire format") on the loopback addresses, so
-// that the client library can be run and tested on machines that have no gateway. Its servers
+// that speaks the same wire format as the library's requests on the loopback addresses, so that
+// the client library can be run and tested on machines that have no gateway. Its servers
 // are the --system names, its security is the --user table, and its one program is ECHO.
 using System;
 using System.Collections.Generic;
