@@ -108,9 +108,9 @@ namespace IBM.CTG
             else
                 this.gwyHost = hostName;
             // Ports run from 1 to 65535 inclusive, so 0 is rejected along with negatives.
-            if (port < 1 || port > 65535)
+            if (port < 1 || port > IPEndPoint.MaxPort)
             {
-                ArgumentOutOfRangeException e = new ArgumentOutOfRangeException("port", string.Format(CultureInfo.CurrentCulture, Messages.ArgumentOutOfRange_Range, "port", 1, 65535));
+                ArgumentOutOfRangeException e = new ArgumentOutOfRangeException("port", string.Format(CultureInfo.CurrentCulture, Messages.ArgumentOutOfRange_Range, "port", 1, IPEndPoint.MaxPort));
                 Trace.Exc(this, 4389, e);
                 throw e;
             }
