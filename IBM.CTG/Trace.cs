@@ -33,7 +33,7 @@ namespace IBM.CTG
 		/// <summary>
 		/// The name of the trace file.
 		/// </summary>
-		private static string TraceFileName;
+		private static string traceFileName;
 		private static ITrace traceWriter;
 
 		private static long dataDumpLength;
@@ -54,7 +54,7 @@ namespace IBM.CTG
 			TraceSwitch traceSwitch = new TraceSwitch(CTG_TRACE_SWITCH_NAME, CTG_TRACE_SWITCH_DESC);
 			
 			traceLevel = traceSwitch.TraceLevel;
-			TraceFileName = traceSwitch.TraceFileName;
+			traceFileName = traceSwitch.TraceFileName;
 			PrintHeader();
 			DataDumpOffset = traceSwitch.DataDumpOffset;
 			DataDumpLength = traceSwitch.DataDumpLength;
