@@ -742,28 +742,28 @@ namespace IBM.CTG
 			 * request object will flow its size from the additional bytes
 			 * provided by its content.
 			 */
-			MemoryStream ms = new MemoryStream();
+			MemoryStream bodyStream = new MemoryStream();
 			// The body is written first so that its length is known; WriteRootObject then puts
 			// that length in the header, which must go on the wire ahead of the body.
-			JavaStreamWriter jsw = new JavaStreamWriter(ms);
+			JavaStreamWriter jsw = new JavaStreamWriter(bodyStream);
 			request.WriteObject(jsw);
 
 			// Create another stream to contain the wrapping structure.
-			MemoryStream ms2 = new MemoryStream();
-			jsw = new JavaStreamWriter(ms2);
-			request.WriteRootObject(jsw, (int)ms.Length);
+			MemoryStream headerStream = new MemoryStream();
+			jsw = new JavaStreamWriter(headerStream);
+			request.WriteRootObject(jsw, (int)bodyStream.Length);
 
 			if (Trace.TraceLevel >= TraceLevel.Data)
 			{
 				// Combine the two arrays to provide formatting logic with the
 				// whole request.
-				byte[] data = new byte[ms2.Length + ms.Length];
-				Array.Copy(ms2.GetBuffer(), data, ms2.Length);
-				Array.Copy(ms.GetBuffer(), 0, data, ms2.Length, ms.Length);
+				byte[] data = new byte[headerStream.Length + bodyStream.Length];
+				Array.Copy(headerStream.GetBuffer(), data, headerStream.Length);
+				Array.Copy(bodyStream.GetBuffer(), 0, data, headerStream.Length, bodyStream.Length);
 
 				/*
-				 * The mask sections are relative to the start of the ms array, so we offset
-				 * them all by ms2.Length so that they align with the data in the
+				 * The mask sections are relative to the start of the bodyStream array, so we offset
+				 * them all by headerStream.Length so that they align with the data in the
 				 * combined array before dumping to the trace.
 				 */
 				MaskSection[] masks = request.PasswordMasks;
@@ -771,7 +771,7 @@ namespace IBM.CTG
 				// line up with the combined trace buffer. For example, with a 12-byte header a
 				// mask at offset 40 becomes 52.
 				for(int i=0 ; i < masks.Length ; i++)
-					masks[i].Offset += (int)ms2.Length;
+					masks[i].Offset += (int)headerStream.Length;
 
 				Trace.DataDump(this, 4373, data, "Request data", masks);
 			}
@@ -786,8 +786,8 @@ namespace IBM.CTG
 				// never interleave on the stream.
 				lock(replyThread)
 				{
-					connStream.Write(ms2.GetBuffer(), 0, (int)ms2.Length);
-					connStream.Write(ms.GetBuffer(), 0, (int)ms.Length);
+					connStream.Write(headerStream.GetBuffer(), 0, (int)headerStream.Length);
+					connStream.Write(bodyStream.GetBuffer(), 0, (int)bodyStream.Length);
 				}
 			}
 			catch (IOException ioe)
